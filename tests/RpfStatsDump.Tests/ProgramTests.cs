@@ -35,10 +35,10 @@ namespace RpfStatsDump.Tests
                 ("BIG.WDR", ResourceType), ("car.ydr.bak", BinaryType));
             String encrypted = WriteRpf(Path.Combine(second, "encrypted.rpf"), AesEncryption, ("", DirectoryType),
                 ("car.ydr", ResourceType));
-            String truncated = Path.Combine(second, "truncated.rpf");
-            File.WriteAllBytes(truncated, File.ReadAllBytes(vehicles).Take(40).ToArray());
-            String rpf6 = Path.Combine(second, "rpf6.rpf");
             byte[] bytes = File.ReadAllBytes(vehicles);
+            String truncated = Path.Combine(second, "truncated.rpf");
+            File.WriteAllBytes(truncated, bytes.Take(40).ToArray());
+            String rpf6 = Path.Combine(second, "rpf6.rpf");
             bytes[0] = (byte)'6';
             File.WriteAllBytes(rpf6, bytes);
             String text = Path.Combine(second, "text.rpf");
