@@ -209,10 +209,10 @@ namespace RpfStatsDump
                                 if (p1.Load(filename1) && p2.Load(other))
                                 {
                                     
-                                    var query1 = from filename2 in p1.Entries
-                                              select filename2.Name;
-                                    var query2 = from filename2 in p2.Entries
-                                              select filename2.Name;
+                                    var query1 = from entry in p1.Entries
+                                              select entry.Name;
+                                    var query2 = from entry in p2.Entries
+                                              select entry.Name;
                                     IList<String> result1 = query1.ToList();
                                     IList<String> result2 = query2.ToList();
 
